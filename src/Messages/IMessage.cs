@@ -1,0 +1,7 @@
+namespace V.DB.Messages
+{
+    public interface IMessage
+    {
+        MessageTypes GetMessageType();
+    }
+}

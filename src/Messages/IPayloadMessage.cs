@@ -1,0 +1,9 @@
+using V.DB.Payload;
+
+namespace V.DB.Messages
+{
+    public interface IPayloadMessage : IMessage
+    {
+        IPayload Payload { get; }
+    }
+}
