@@ -34,7 +34,7 @@ namespace V.DB
 
         public object Convert(Type type)
         {
-            var jobj = JObject.FromObject(this);
+            var jobj = JArray.FromObject(this);
             return jobj.ToObject(type);
         }
 

@@ -147,7 +147,7 @@ namespace V.DB
 
         public static FlexObject Create<T>(string name, System.Collections.Generic.IEnumerable<T> enumerable)
         {
-            return Create(name, new FlexArray(enumerable));
+            return Create(name, new FlexArray(enumerable.Cast<object>().ToArray()));
         }
 
         public FlexObject(string name, object value) : this() => this.SetValue(name, value);

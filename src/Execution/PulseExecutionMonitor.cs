@@ -157,11 +157,11 @@ namespace V.DB.Execution
 		public virtual async Task Setup(Func<TRequest, Token<RequestResult>, Task> pulseHandler = null)
 		{
 			CreatePulseSubscription = await VClient.Subscribe
-				.ToAsyncValue<RequestResult>(VTypes.JSON, (resultToken) => OnPulse(pulseHandler, resultToken), Options.CreateRequestPath);
+				.ToAsyncValue<RequestResult>(VTypes.Pulse, (resultToken) => OnPulse(pulseHandler, resultToken), Options.CreateRequestPath);
 
 			if (Options.UpdateDeleteRequestPath != null)
 				ChangePulseSubscription = await VClient.Subscribe
-					.ToAsyncValue<RequestResult>(VTypes.JSON, (result) => OnPulse(pulseHandler, result), Options.UpdateDeleteRequestPath);
+					.ToAsyncValue<RequestResult>(VTypes.Pulse, (result) => OnPulse(pulseHandler, result), Options.UpdateDeleteRequestPath);
 
 			HasPulseHandler = pulseHandler != null;
 			PulseHandler = pulseHandler;

@@ -135,7 +135,7 @@ namespace V.DB.PubSub
                     else
                     {
                         var fo = FlexObject.FromJSON(JsonConvert.SerializeObject(obj.Value));
-                        if (fo.Type == FlexTypes.Object)
+                        if (fo.Type == FlexObjectTypes.Object)
                         {
                             flexTarget = (FlexObject)fo;
                         }

@@ -91,7 +91,7 @@ namespace V.DB.PubSub
             subscription.Repeat = async (subscriber) =>
             {
                 var newSub = await subscriber.CreateSubscription(originalType, path, routeFactory);
-                subscription.CopyUnsubscribeFrom(newSub);
+                subscription.CopyUnsubscribeFrom((VSubscription<T>)newSub);
             };
             route.Subscription = subscription;
             await Subscriber.Subscribe(type, path, (subId) =>
@@ -146,7 +146,7 @@ namespace V.DB.PubSub
             {
                 parameters.Type = originalType;
                 var newSub = await subscriber.CreateParamsSubscription(parameters, routeFactory);
-                subscription.CopyUnsubscribeFrom(newSub);
+                subscription.CopyUnsubscribeFrom((VSubscription<T>)newSub);
             };
             route.Subscription = subscription;
             await Subscriber.Subscribe(parameters, (subId) =>
@@ -185,7 +185,7 @@ namespace V.DB.PubSub
             subscription.Repeat = async (subscriber) =>
             {
                 var newSub = await subscriber.CreateRawSubscription(originalType, path, routeFactory);
-                subscription.CopyUnsubscribeFrom(newSub);
+                subscription.CopyUnsubscribeFrom((VSubscription)newSub);
             };
 
             subscription.Route = route;
