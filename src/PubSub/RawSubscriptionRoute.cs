@@ -26,7 +26,7 @@ namespace V.DB.PubSub
 
         private Dictionary<int, string[]> KnownPaths { get; }
 
-        public IVLogger Logger { get; }
+        private IVLogger Logger { get; }
 
         public string HubName { get; }
 

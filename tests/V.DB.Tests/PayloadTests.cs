@@ -6,14 +6,14 @@ using Xunit;
 
 namespace V.DB.Tests
 {
+    public class Item
+    {
+        public string Name { get; set; }
+        public int Count { get; set; }
+    }
+
     public class PayloadTests
     {
-        public class Item
-        {
-            public string Name { get; set; }
-            public int Count { get; set; }
-        }
-
         [Fact]
         public void FromObjectSerializesToJson()
         {
