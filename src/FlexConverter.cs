@@ -30,7 +30,14 @@ namespace V.DB
 
         public static object GetDefaultValue(Type type)
         {
-            if (!DefaultValues.TryGetValue(type, out object v))
+            object v;
+            bool found;
+            lock (DefaultValues)
+            {
+                found = DefaultValues.TryGetValue(type, out v);
+            }
+
+            if (!found)
             {
                 if (type == null)
                 {

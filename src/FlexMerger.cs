@@ -481,6 +481,8 @@ namespace V.DB
             if (created)
                 return;
 
+            if (_left is FlexLazy lazy)
+                _left = lazy.GetValue();
 
             switch (_left)
             {

@@ -168,9 +168,9 @@ namespace V.DB
 
         public int Count => _members.Count;
 
-        public bool IsFixedSize => ((IDictionary)_members).IsFixedSize;
+        public bool IsFixedSize => false;
 
-        public bool IsReadOnly => ((IDictionary)_members).IsReadOnly;
+        public bool IsReadOnly => false;
 
         public ICollection Keys => ((IDictionary)_members).Keys;
 
@@ -180,7 +180,7 @@ namespace V.DB
 
         public object SyncRoot => ((ICollection)_members).SyncRoot;
 
-        public object this[object key] { get => ((IDictionary)_members)[key]; set => ((IDictionary)_members)[key] = value; }
+        public object this[object key] { get => ((IDictionary)_members)[key]; set => SetValue((string)key, value); }
 
         public object GetValue() => this;
 
@@ -367,11 +367,12 @@ namespace V.DB
 
         public void Add(object key, object value)
         {
+            SetValue((string)key, value);
         }
 
         public void Clear()
         {
-            ((IDictionary)_members).Clear();
+            _members = _members.Clear();
         }
 
         public bool Contains(object key)
@@ -386,7 +387,7 @@ namespace V.DB
 
         public void Remove(object key)
         {
-            ((IDictionary)_members).Remove(key);
+            Remove((string)key);
         }
 
         public void CopyTo(Array array, int index)

@@ -29,7 +29,7 @@ namespace V.DB
         {
             if (x.Path == null)
             {
-                return y.Path == null;
+                return y.Path == null && x.TypeHashCode == y.TypeHashCode;
             }
 
             if (y.Path == null)
@@ -37,7 +37,7 @@ namespace V.DB
                 return false;
             }
 
-            if (x.Path.PathId > 1 && x.Path.PathId == y.Path.PathId)
+            if (x.Path.PathId > 1 && x.Path.PathId == y.Path.PathId && x.TypeHashCode == y.TypeHashCode)
             {
                 return true;
             }
@@ -58,6 +58,11 @@ namespace V.DB
 
         public int GetHashCode(FlexObjectToken obj)
         {
+            if (obj.Path != null && obj.Path.PathId > 1)
+            {
+                return obj.Path.PathId + obj.TypeHashCode;
+            }
+
             if (obj.Path == null || obj.Path.PathParts == null)
             {
                 return obj.TypeHashCode;

@@ -38,20 +38,25 @@ namespace V.DB
                 }
             }
 
-            IdToPath = IdToPath.SetItem(path.PathId, path);
-            PathToId = PathToId.SetItem(path.PathParts, path.PathId);
+            lock (Lock)
+            {
+                IdToPath = IdToPath.SetItem(path.PathId, path);
+                PathToId = PathToId.SetItem(path.PathParts, path.PathId);
+            }
         }
 
         internal void Remove(int pathId)
         {
-
-            if (!IdToPath.TryGetValue(pathId, out var path))
+            lock (Lock)
             {
-                return;
-            }
+                if (!IdToPath.TryGetValue(pathId, out var path))
+                {
+                    return;
+                }
 
-            PathToId = PathToId.Remove(path.PathParts);
-            IdToPath = IdToPath.Remove(path.PathId);
+                PathToId = PathToId.Remove(path.PathParts);
+                IdToPath = IdToPath.Remove(path.PathId);
+            }
         }
 
         internal VPath GetOrMap(string[] parts)

@@ -68,8 +68,11 @@ namespace V.DB.Execution
 			foreach (var ctx in ReqByRId.Values)
 				ctx.TrySetCanceled().Forget();
 			ReqByRId.Clear();
-			ReqsByUri.Clear();
-			LastReqByUri.Clear();
+			lock (ReqsByUri)
+			{
+				ReqsByUri.Clear();
+				LastReqByUri.Clear();
+			}
 		}
 
 		public virtual string[] ClearByRId(long rId)
@@ -83,7 +86,7 @@ namespace V.DB.Execution
 						ctxs.Remove(rId);
 						if (ctxs.Count == 0) ReqsByUri.Remove(ctx.Path);
 					}
-					if (ctx.Result?.ResourceURI != null)
+					if (ctx.Result?.ResourceURI != null && LastReqByUri.TryGetValue(ctx.Result.ResourceURI, out var last) && last == ctx)
 						LastReqByUri.Remove(ctx.Result.ResourceURI);
 				}
 				return ctx.Path;
@@ -179,7 +182,8 @@ namespace V.DB.Execution
 				return;
 
 			if (result.ResourceURI != null)
-				LastReqByUri[result.ResourceURI] = context;
+				lock (ReqsByUri)
+					LastReqByUri[result.ResourceURI] = context;
 
 			result.TTT = Watch.Elapsed.TotalMilliseconds - context.StartMark;
 
@@ -304,12 +308,16 @@ namespace V.DB.Execution
 		{
 			Initialized = false;
 			CreatePulseSubscription.Unsubscribe();
+			ChangePulseSubscription?.Unsubscribe();
 
 			foreach (var ctx in ReqByRId.Values)
 				ctx.TrySetCanceled().Forget();
 			ReqByRId.Clear();
-			LastReqByUri.Clear();
-			ReqsByUri.Clear();
+			lock (ReqsByUri)
+			{
+				LastReqByUri.Clear();
+				ReqsByUri.Clear();
+			}
 		}
 	}
 }

@@ -155,22 +155,11 @@ namespace V.DB.Payload
 
         internal void WriteTo(Socket socket)
         {
-            socket.SendAsync(new SocketAsyncEventArgs()
+            socket.Send(new System.Collections.Generic.List<ArraySegment<byte>>()
             {
-                BufferList = new System.Collections.Generic.List<ArraySegment<byte>>()
-                {
-                    new ArraySegment<byte>(BitConverter.GetBytes(Length))
-                },
-                SocketFlags = SocketFlags.None
-            });
-            socket.SendAsync(new SocketAsyncEventArgs()
-            {
-                BufferList = new System.Collections.Generic.List<ArraySegment<byte>>()
-                {
-                    new ArraySegment<byte>(Buffer.Array, Buffer.Offset, Buffer.Count)
-                },
-                SocketFlags = SocketFlags.None
-            });
+                new ArraySegment<byte>(BitConverter.GetBytes(Length)),
+                new ArraySegment<byte>(Buffer.Array, Buffer.Offset, Buffer.Count)
+            }, SocketFlags.None);
         }
 
         private ArraySegment<byte> serializedBufferSegment;
@@ -219,7 +208,7 @@ namespace V.DB.Payload
 
         public override string ToString()
         {
-            return System.Text.Encoding.UTF8.GetString(this.serializedBufferSegment.Array, this.serializedBufferSegment.Offset, this.serializedBufferSegment.Count);
+            return System.Text.Encoding.UTF8.GetString(this.Buffer.Array, this.Buffer.Offset, this.Buffer.Count);
         }
     }
 }

@@ -244,10 +244,9 @@ namespace V.DB.PubSub
                 calls.Add(node.Path);
             });
 
-            FlexValue tNull = new FlexValue(default(T));
             foreach (var single in calls)
             {
-                await UpdateData(TokenTypes.Delete, subscriptionId, single, new FlexPayload(tNull));
+                await Delete(subscriptionId, single);
             }
         }
 

@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Immutable;
+using System.Threading;
 using System.Threading.Tasks;
 using V.DB.Logging;
 using V.DB.Messages;
@@ -222,7 +223,7 @@ namespace V.DB.PubSub
                         if (!SubscriptionIds.Contains(subscriptionId))
                         {
                             Logger.Log($"{Subscriber.HubName} - SUB", "IGNORED", $"{subscriptionId} - {String.Join("/", pathParts)}", null);
-                            VSubscriptionManager.IgnoredCount++;
+                            Interlocked.Increment(ref VSubscriptionManager.IgnoredCount);
                         }
                         return;
                     }
@@ -260,7 +261,7 @@ namespace V.DB.PubSub
                         if (!SubscriptionIds.Contains(subscriptionId))
                         {
                             Logger.Log($"{Subscriber.HubName} - SUB", "IGNORED", $"{subscriptionId} - {String.Join("/", pathParts)}", null);
-                            VSubscriptionManager.IgnoredCount++;
+                            Interlocked.Increment(ref VSubscriptionManager.IgnoredCount);
                         }
                         return;
                     }
@@ -381,7 +382,19 @@ namespace V.DB.PubSub
                     return Task.FromResult(0);
                 case PushDelete data:
                     {
-                        data.PathParts = OutputMapper.CurrentPath.PathParts;
+                        if (data.PathId.GetStoreProfile() == PathStoreProfiles.PublishStored)
+                        {
+                            VPath path;
+                            if (!this.OutputMapper.TryUnpack(data.PathId, out path))
+                            {
+                                throw new Exception($"Path was not known - {data.PathId} - {data.SubscriptionId}");
+                            }
+                            data.PathParts = path.PathParts;
+                        }
+                        else
+                        {
+                            data.PathParts = OutputMapper.CurrentPath.PathParts;
+                        }
                         return OnDelete(data.SubscriptionId, data.PathId, data.PathParts);
                     }
                 case SnapshotComplete data:

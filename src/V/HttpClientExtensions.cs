@@ -206,7 +206,7 @@ namespace V
                     {
                         if(cookie.Contains("="))
                         {
-                            var split = cookie.Split('=');
+                            var split = cookie.Split('=', 2);
                             cookieHeader[split[0]] = split[1];
                             break;
                         }

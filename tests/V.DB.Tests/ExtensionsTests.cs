@@ -76,7 +76,7 @@ namespace V.DB.Tests
                 };
                 var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(echo));
                 context.Response.StatusCode = request.Url.AbsolutePath == "/fail" ? 500 : 200;
-                context.Response.AddHeader("Set-Cookie", "session=abc; Path=/");
+                context.Response.AddHeader("Set-Cookie", "session=YWI=; Path=/");
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
             }
@@ -143,7 +143,7 @@ namespace V.DB.Tests
         {
             var response = await _client.GetAsync("c");
 
-            Assert.Equal(new Dictionary<string, string> { ["session"] = "abc" }, response.Cookies(_client.BaseAddress));
+            Assert.Equal(new Dictionary<string, string> { ["session"] = "YWI=" }, response.Cookies(_client.BaseAddress));
         }
     }
 }

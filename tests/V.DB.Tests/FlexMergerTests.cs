@@ -17,6 +17,10 @@ namespace V.DB.Tests
             FlexMerger.Merge(target, Parse("{\"a\":{\"y\":2,\"z\":{\"m\":2}},\"v\":2,\"l\":[1]}"));
 
             Json.Same("{\"a\":{\"x\":1,\"y\":2,\"z\":{\"k\":1,\"m\":2}},\"v\":2,\"l\":[1]}", target);
+
+            var lazyTarget = new FlexObject("a", new FlexLazy(Payload.BytePayload.FromJSON("{\"x\":1}")));
+            FlexMerger.Merge(lazyTarget, Parse("{\"a\":{\"y\":2}}"));
+            Json.Same("{\"a\":{\"x\":1,\"y\":2}}", lazyTarget);
         }
 
         [Fact]

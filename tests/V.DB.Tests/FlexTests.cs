@@ -1,5 +1,7 @@
+using System.Collections;
 using Newtonsoft.Json.Linq;
 using V.DB;
+using V.DB.Messages;
 using V.DB.Payload;
 using Xunit;
 
@@ -107,6 +109,32 @@ namespace V.DB.Tests
 
             Assert.Equal(new[] { "a", "b" }, ((FlexObject)FlexObject.FromJSON("{\"a\":{\"b\":3}}")).ExtractPath(out value));
             Assert.Equal(3L, value);
+        }
+
+        [Fact]
+        public void DictionaryInterfaceWritesTheMembers()
+        {
+            var flex = (FlexObject)FlexObject.FromJSON("{\"a\":1,\"b\":2}");
+            IDictionary dictionary = flex;
+
+            dictionary["c"] = 3L;
+            dictionary.Add("d", 4L);
+            dictionary.Remove("a");
+            Json.Same("{\"b\":2,\"c\":3,\"d\":4}", flex);
+            dictionary.Clear();
+            Assert.True(flex.IsEmpty);
+        }
+
+        [Fact]
+        public void TokenComparerHashesEqualTokensAlike()
+        {
+            var comparer = FlexObjectTokenComparer.Instance;
+            var mapped = new FlexObjectToken(new VPath(5, new[] { "a" }), 1);
+            var idOnly = new FlexObjectToken(new VPath(5), 1);
+
+            Assert.True(comparer.Equals(mapped, idOnly));
+            Assert.Equal(comparer.GetHashCode(mapped), comparer.GetHashCode(idOnly));
+            Assert.False(comparer.Equals(mapped, new FlexObjectToken(new VPath(5, new[] { "a" }), 2)));
         }
 
         [Fact]

@@ -32,6 +32,7 @@ namespace V.DB.Tests
             var payload = BytePayload.FromObject(item, true);
 
             Assert.Same(item, payload.Deserialize<Item>());
+            Assert.Equal("{\"Name\":\"n\",\"Count\":0}", Messages.State.Create(item, "p").Payload.ToString());
             Assert.Equal("{\"Name\":\"n\",\"Count\":0}", Encoding.UTF8.GetString(payload.ToArray()));
         }
 

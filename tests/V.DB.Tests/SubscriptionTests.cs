@@ -56,7 +56,7 @@ namespace V.DB.Tests
         [Fact]
         public async Task DeleteAboveTheRouteReachesEachKey()
         {
-            await SubscribeItems();
+            var sub = await SubscribeItems();
             _hub.State(new Item { Name = "a" }, "items", "a");
             _hub.State(new Item { Name = "b" }, "items", "b");
             _seen.Clear();
@@ -64,6 +64,7 @@ namespace V.DB.Tests
             _hub.DeleteState("items");
 
             Assert.Equal(new[] { "Delete items/a ", "Delete items/b " }, _seen.OrderBy(x => x));
+            Assert.Empty(sub.CurrentState);
         }
 
         [Fact]
@@ -190,7 +191,9 @@ namespace V.DB.Tests
             await manager.ReceiveAsync(new PushData { PathId = 5, SubscriptionId = id, Payload = BytePayload.FromObject(5) });
             await manager.ReceiveAsync(new PushPath { PathId = -2, SubscriptionId = id, PathParts = new[] { "ids", "two" } });
             await manager.ReceiveAsync(new PushData { PathId = -2, SubscriptionId = id, Payload = BytePayload.FromObject(2) });
-            Assert.Equal(new[] { "Update ids/five 5", "Update ids/two 2" }, _seen);
+            await manager.ReceiveAsync(new PushPath { PathId = 0, SubscriptionId = id, PathParts = new[] { "ids", "zero" } });
+            await manager.ReceiveAsync(new PushDelete { PathId = 5, SubscriptionId = id });
+            Assert.Equal(new[] { "Update ids/five 5", "Update ids/two 2", "Delete ids/five 0" }, _seen);
 
             var error = await Assert.ThrowsAsync<Exception>(() => manager.ReceiveAsync(new PushData { PathId = 9, SubscriptionId = id, Payload = BytePayload.FromObject(9) }));
             Assert.StartsWith("Path was not known", error.Message);
