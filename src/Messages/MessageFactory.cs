@@ -15,7 +15,7 @@ namespace V.DB.Messages
 				case MessageTypes.PushPath: return new PushPath { PathId = pathId, Payload = payload, SubscriptionId = subscriptionId };
 				case MessageTypes.SnaphotComplete: return new SnapshotComplete { SubscriptionId = subscriptionId };
 				case MessageTypes.UnsubscribeComplete: return new UnsubscribeComplete { SubscriptionId = subscriptionId };
-				case MessageTypes.UpperBound: return default(Ping);
+				case MessageTypes.Ping: return default(Ping);
 				default: return CreateMessage(type, payload);
 			}
 		}

@@ -31,7 +31,7 @@ namespace V.DB.Messages
 		public int SubscriptionId => 0;
 		public int PathId { get; set; }
 		public string[] PathParts { get; set; }
-		public MessageTypes GetMessageType() => MessageTypes.UpperBound;
+		public MessageTypes GetMessageType() => MessageTypes.Ping;
 
 		public int GetSubscriptionId() => 0;
 	}
