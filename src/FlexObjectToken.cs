@@ -37,7 +37,7 @@ namespace V.DB
                 return false;
             }
 
-            if (x.Path.PathId > 1 && x.Path.PathId == y.Path.PathId && x.TypeHashCode == y.TypeHashCode)
+            if (x.Path.PathId > VPath.TempId && x.Path.PathId == y.Path.PathId && x.TypeHashCode == y.TypeHashCode)
             {
                 return true;
             }
@@ -58,7 +58,7 @@ namespace V.DB
 
         public int GetHashCode(FlexObjectToken obj)
         {
-            if (obj.Path != null && obj.Path.PathId > 1)
+            if (obj.Path != null && obj.Path.PathId > VPath.TempId)
             {
                 return obj.Path.PathId + obj.TypeHashCode;
             }

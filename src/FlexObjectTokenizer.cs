@@ -6,7 +6,7 @@ namespace V.DB
     {
         public static FlexObjectToken GetToken<T>(string[] path)
         {
-            return FlexObjectTokenizer<T>.GetToken(new VPath(0, path));
+            return FlexObjectTokenizer<T>.GetToken(new VPath(VPath.NoCacheId, path));
         }
     }
 

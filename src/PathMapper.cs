@@ -102,7 +102,7 @@ namespace V.DB
                     handler(x);
                 };
 
-                if (Path.PathId != 1)
+                if (Path.PathId != VPath.TempId)
                 {
                     handler(Path);
                 }

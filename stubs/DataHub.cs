@@ -128,14 +128,14 @@ namespace V.DB.Stubs
         // A PushPath, then the data (or a delete where there are no bytes), as the wire brings them.
         async Task Push(Subscription subscription, string[] path, byte[] bytes)
         {
-            await _manager.ReceiveAsync(new PushPath { PathId = 0, SubscriptionId = subscription.Id, PathParts = path });
+            await _manager.ReceiveAsync(new PushPath { PathId = VPath.NoCacheId, SubscriptionId = subscription.Id, PathParts = path });
             if (bytes == null)
             {
-                await _manager.ReceiveAsync(new PushDelete { PathId = 0, SubscriptionId = subscription.Id });
+                await _manager.ReceiveAsync(new PushDelete { PathId = VPath.NoCacheId, SubscriptionId = subscription.Id });
             }
             else
             {
-                await _manager.ReceiveAsync(new PushData { PathId = 0, SubscriptionId = subscription.Id, Payload = BytePayload.FromBytes(bytes) });
+                await _manager.ReceiveAsync(new PushData { PathId = VPath.NoCacheId, SubscriptionId = subscription.Id, Payload = BytePayload.FromBytes(bytes) });
             }
         }
 

@@ -9,7 +9,7 @@ namespace V.DB.Messages
 		public Delete(params string[] path) { PathParts = path; ClientId = 0; }
 
 		public int ClientId { get; set; }
-		public int PathId { get { return 0; } set { } }
+		public int PathId { get { return VPath.NoCacheId; } set { } }
 		public string[] PathParts { get; set; }
 
 		public IPayload Payload => null;

@@ -8,7 +8,7 @@ namespace V.DB.Messages
 	{
 		public Pulse(object data, params string[] path)
 		{
-			PathId = 1;
+			PathId = VPath.TempId;
 			PathParts = path;
 			Payload = BytePayload.FromObject(data, false);
 			ClientId = 0;
@@ -16,7 +16,7 @@ namespace V.DB.Messages
 		public Pulse(object data, bool once, params string[] path)
 		{
 			if (once)
-				PathId = 0; else PathId = 1;
+				PathId = VPath.NoCacheId; else PathId = VPath.TempId;
 			PathParts = path;
 			Payload = BytePayload.FromObject(data, false);
 			ClientId = 0;

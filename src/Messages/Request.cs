@@ -24,7 +24,7 @@ namespace V.DB.Messages
 	{
 		public Request(object data, params string[] path)
 		{
-			PathId = 1;
+			PathId = VPath.TempId;
 			PathParts = path;
 			Payload = BytePayload.FromObject(data, false);
 			ClientId = 0;
@@ -33,7 +33,7 @@ namespace V.DB.Messages
 		public Request(object data, bool once, params string[] path)
 		{
 			if (once)
-				PathId = 0; else PathId = 1; PathParts = path;
+				PathId = VPath.NoCacheId; else PathId = VPath.TempId; PathParts = path;
 			Payload = BytePayload.FromObject(data, false);
 			ClientId = 0;
 		}

@@ -9,22 +9,22 @@ namespace V.DB.Messages
 	{
 		static public State CreateOnce(IPayload payload, params string[] path)
 		{
-			return Create(payload, new VPath(0, path));
+			return Create(payload, new VPath(VPath.NoCacheId, path));
 		}
 
 		static public State CreateOnce<T>(T data, params string[] path)
 		{
-			return Create<T>(data, new VPath(0, path), true);
+			return Create<T>(data, new VPath(VPath.NoCacheId, path), true);
 		}
 
 		static public State Create(IPayload payload, params string[] path)
 		{
-			return new State { PathId = 1, PathParts = path, Payload = payload, Token = FlexObjectTokenizer<IPayload>.GetToken(new VPath(1, path)) };
+			return new State { PathId = VPath.TempId, PathParts = path, Payload = payload, Token = FlexObjectTokenizer<IPayload>.GetToken(new VPath(VPath.TempId, path)) };
 		}
 
 		static public State Create<T>(T data, params string[] path)
 		{
-			return Create<T>(data, new VPath(1, path), true);
+			return Create<T>(data, new VPath(VPath.TempId, path), true);
 		}
 
 		static public State Create(IPayload payload, VPath path)

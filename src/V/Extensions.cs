@@ -50,8 +50,8 @@ namespace V
         /// Gets the <see cref="PathStoreProfiles"/> profile based WRITE pathId.
         /// <para>This only works for write commands, because those are the only commands that use cache.</para>
         /// </summary>
-        public static PathStoreProfiles GetStoreProfile(this int pathId) => pathId==0 ? PathStoreProfiles.None :
-            pathId==1 ? PathStoreProfiles.PublishRequest : 
+        public static PathStoreProfiles GetStoreProfile(this int pathId) => pathId==VPath.NoCacheId ? PathStoreProfiles.None :
+            pathId==VPath.TempId ? PathStoreProfiles.PublishRequest : 
             pathId<0 ? PathStoreProfiles.SubscriptionStored : 
             PathStoreProfiles.PublishStored;
 
@@ -163,19 +163,19 @@ namespace V
         /// <summary>
         /// Determines if the specified path's PathId != 0. A true value here indicates that the partner supports caching.
         /// </summary>
-        public static bool ShouldUseCache<T>(this T path) where T: V.DB.Messages.IDataMessage => path.PathId != 0;
+        public static bool ShouldUseCache<T>(this T path) where T: V.DB.Messages.IDataMessage => path.PathId != VPath.NoCacheId;
         /// <summary>
         /// Indicates if the specified path's data SHOULD be already cached on the server side (note: pretty sure only Request path have int > 1)
         /// </summary>
-        public static bool IsServerCached<T>(this T path) where T : V.DB.Messages.IDataMessage => path.PathId > 1;
+        public static bool IsServerCached<T>(this T path) where T : V.DB.Messages.IDataMessage => path.PathId > VPath.TempId;
 
         /// <summary>
         /// Determines if the specified path's PathId != 0. A true value here indicates that the partner supports caching.
         /// </summary>
-        public static bool ShouldUseCache(this V.DB.Messages.VPath path) => path.PathId != 0;
+        public static bool ShouldUseCache(this V.DB.Messages.VPath path) => path.PathId != VPath.NoCacheId;
         /// <summary>
         /// Indicates if the specified path's data SHOULD be already cached on the server side (note: pretty sure only Request path have int > 1)
         /// </summary>
-        public static bool IsServerCached(this V.DB.Messages.VPath path) => path.PathId > 1;
+        public static bool IsServerCached(this V.DB.Messages.VPath path) => path.PathId > VPath.TempId;
     }
 }
