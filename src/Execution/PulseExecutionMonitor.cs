@@ -213,14 +213,14 @@ namespace V.DB.Execution
 		public void Create(TRequest request, int timeout, params string[] path)
 		{
 			ThrownIfNoPulse();
-			ExecuteInternal(request, "PUT", path, result =>
+			ExecuteInternal(request, OperationVerbs.PUT, path, result =>
 				OnPulse(PulseHandler, new Token<RequestResult>(TokenTypes.Update, path, () => result))
 			).GetResult(timeout);
 		}
 
 		public async Task<RequestResult> CreateAsync(TRequest request, int timeout = 30000, params string[] path)
 		{
-			return await ExecuteInternal(request, "PUT", path, async result =>
+			return await ExecuteInternal(request, OperationVerbs.PUT, path, async result =>
 			{
 				if (result.Result == RequestResultTypes.Timeout && HasPulseHandler)
 					await PulseHandler(request, new Token<RequestResult>(TokenTypes.Update, path, () => result));
@@ -232,7 +232,7 @@ namespace V.DB.Execution
 			if (Options.UpdateDeleteRequestPath == null)
 				throw new Exception("UpdateDeleteRequestPath was not provided on Setup method");
 
-			ExecuteInternal(request, "PATCH", path, result =>
+			ExecuteInternal(request, OperationVerbs.PATCH, path, result =>
 				OnPulse(PulseHandler, new Token<RequestResult>(TokenTypes.Update, path, () => result))
 			).GetResult(timeout);
 		}
@@ -242,7 +242,7 @@ namespace V.DB.Execution
 			if (Options.UpdateDeleteRequestPath == null)
 				throw new Exception("UpdateDeleteRequestPath was not provided on Setup method");
 
-			return await ExecuteInternal(request, "PATCH", path, async result =>
+			return await ExecuteInternal(request, OperationVerbs.PATCH, path, async result =>
 			{
 				if (result.Result == RequestResultTypes.Timeout && HasPulseHandler)
 					await PulseHandler(request, new Token<RequestResult>(TokenTypes.Update, path, () => result));
@@ -256,7 +256,7 @@ namespace V.DB.Execution
 				throw new Exception("UpdateDeleteRequestPath was not provided on Setup method");
 
 			ThrownIfNoPulse();
-			ExecuteInternal(request, "DELETE", path, result =>
+			ExecuteInternal(request, OperationVerbs.DELETE, path, result =>
 				OnPulse(PulseHandler, new Token<RequestResult>(TokenTypes.Update, path, () => result))
 			).GetResult(timeout);
 		}
@@ -266,7 +266,7 @@ namespace V.DB.Execution
 			if (Options.UpdateDeleteRequestPath == null)
 				throw new Exception("UpdateDeleteRequestPath was not provided on Setup method");
 
-			return await ExecuteInternal(request, "DELETE", path, async result =>
+			return await ExecuteInternal(request, OperationVerbs.DELETE, path, async result =>
 			{
 				if (result.Result == RequestResultTypes.Timeout && HasPulseHandler)
 					await PulseHandler(request, new Token<RequestResult>(TokenTypes.Update, path, () => result));

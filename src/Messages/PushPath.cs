@@ -31,7 +31,7 @@ namespace V.DB.Messages
 					return PushMatchTypes.NeedsFilter;
 
 				//check for wildcord or equality
-				if (subscriptionPath[i] != "*" && subscriptionPath[i] != messagePath[i])
+				if (subscriptionPath[i] != FlexObject.Wildcard && subscriptionPath[i] != messagePath[i])
 					return PushMatchTypes.None;
 			}
 			return PushMatchTypes.ExactOrSmaller;

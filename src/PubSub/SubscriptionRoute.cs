@@ -234,7 +234,7 @@ namespace V.DB.PubSub
                 return;
             }
 
-            var pathArray = path.Concat(Enumerable.Repeat("*", missingParts)).ToArray();
+            var pathArray = path.Concat(Enumerable.Repeat(FlexObject.Wildcard, missingParts)).ToArray();
 
             // Find all matching paths in the full state, and call all Deletes individually
             var pathMask = FlexObject.Mask(pathArray);
