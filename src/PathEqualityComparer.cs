@@ -43,8 +43,7 @@ namespace V.DB
 
         public int GetHashCode(string[] obj)
         {
-            var p = obj.Length;
-            switch (p)
+            switch (obj.Length)
             {
                 case 0:
                     return 17;

@@ -290,7 +290,7 @@ namespace V.DB.Execution
 
 			var rId = GetRequestRId(request);
 			if (ReqByRId.TryAdd(rId, ctx) == false)
-				throw new Exception("Request Id was Duplicated => " + GetRequestRId(request));
+				throw new Exception("Request Id was Duplicated => " + rId);
 
 			lock (ReqsByUri)
 			{

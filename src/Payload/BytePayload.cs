@@ -54,8 +54,7 @@ namespace V.DB.Payload
         }
         private BytePayload(Object data, bool delaySerialization = false)
         {
-            byte[] bytes;
-            if ((bytes = data as byte[]) != null)
+            if (data is byte[] bytes)
             {
                 this.serializedBufferSegment = new ArraySegment<byte>(bytes);
             }
@@ -122,13 +121,9 @@ namespace V.DB.Payload
 
         public T Deserialize<T>(Encoding encoding)
         {
-            Object obj = null;
-            if (Data != null)
+            if (Data is T data)
             {
-                if ((obj = Data) is T)
-                {
-                    return (T)obj;
-                }
+                return data;
             }
             try
             {

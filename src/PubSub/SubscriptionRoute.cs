@@ -28,7 +28,6 @@ namespace V.DB.PubSub
         public SubscriptionRoute(string hubName, VTypes type, Action<Token<T>> updateHandler, string[] path, IVLogger logger)
             : this(hubName, type, path, logger)
         {
-            var m = updateHandler.Method;
             if (updateHandler.IsThisAsync<Token<T>>())
             {
                 throw new ArgumentException("Use the Async overload when passing an async handler");

@@ -75,10 +75,9 @@ namespace V
                 return;
             }
 
-            var compare = (Task)task;
             var winner = await Task.WhenAny(task, Task.Delay(millisecondsTimeout));
 
-            if (compare == winner)
+            if (task == winner)
                 await task;
             else
                 throw new TimeoutException();
@@ -92,10 +91,9 @@ namespace V
             if(task.IsCompleted)
                 return await task;
 
-            var compare = (Task)task;
             var winner = await Task.WhenAny(task, Task.Delay(millisecondsTimeout));
 
-            if (compare == winner)
+            if (task == winner)
                 return await task;
             else
                 throw new TimeoutException();
