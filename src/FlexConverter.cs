@@ -220,24 +220,24 @@ namespace V.DB
             TryShrink(ref value, (long)decimalObj);
         }
 
-        void TryShrink(ref IFlexObject value, double decimalObj)
+        void TryShrink(ref IFlexObject value, double doubleObj)
         {
-            if (decimalObj % 1 != 0)
+            if (doubleObj % 1 != 0)
             {
                 return;
             }
 
-            TryShrink(ref value, (long)decimalObj);
+            TryShrink(ref value, (long)doubleObj);
         }
 
-        void TryShrink(ref IFlexObject value, float decimalObj)
+        void TryShrink(ref IFlexObject value, float floatObj)
         {
-            if (decimalObj % 1 != 0)
+            if (floatObj % 1 != 0)
             {
                 return;
             }
 
-            TryShrink(ref value, (long)decimalObj);
+            TryShrink(ref value, (long)floatObj);
         }
 
         void TryShrink(ref IFlexObject value, long longObj)

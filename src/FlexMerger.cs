@@ -511,17 +511,17 @@ namespace V.DB
                 if (Object.Equals(target, source))
                     return false;
 
-                var _source = target as IFlexObject;
-                var _target = source as IFlexObject;
+                var _target = target as IFlexObject;
+                var _source = source as IFlexObject;
                 if (_source == null || _target == null)
                     return true;
 
                 if (_source.Type != _target.Type)
                     return true;
 
-                var sourceValue = _source.GetValue();
                 var targetValue = _target.GetValue();
-                if (Object.Equals(sourceValue, targetValue))
+                var sourceValue = _source.GetValue();
+                if (Object.Equals(targetValue, sourceValue))
                     return false;
                 if (sourceValue == null || targetValue == null)
                     return true;
@@ -533,8 +533,8 @@ namespace V.DB
 
                     case FlexObjectTypes.Array:
                         {
-                            var sourceArray = (Array)targetValue;
-                            var targetArray = (Array)sourceValue;
+                            var sourceArray = (Array)sourceValue;
+                            var targetArray = (Array)targetValue;
                             if (sourceArray.Length != targetArray.Length)
                                 return true;
 
@@ -549,8 +549,8 @@ namespace V.DB
                         }
                     case FlexObjectTypes.Object:
                         {
-                            var sourceMembers = ((FlexObject)targetValue).Members;
-                            var targetMembers = ((FlexObject)sourceValue).Members;
+                            var sourceMembers = ((FlexObject)sourceValue).Members;
+                            var targetMembers = ((FlexObject)targetValue).Members;
                             if (sourceMembers.Count != targetMembers.Count)
                                 return true;
 
